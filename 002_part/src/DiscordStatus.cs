@@ -7,6 +7,7 @@ sealed class DiscordStatus : IDisposable {
     private readonly DiscordRPC.DiscordRpcClient client;
     private readonly Stopwatch sinceUpdate = new Stopwatch();
     private string publishedDetails, publishedState;
+    private string sessionSetting;
 
     public DiscordStatus() {
         client = new DiscordRPC.DiscordRpcClient(ApplicationId);
@@ -62,12 +63,19 @@ sealed class DiscordStatus : IDisposable {
         // call after the window.
         if (sinceUpdate.IsRunning && sinceUpdate.ElapsedMilliseconds < 4000) return;
         DiscordRPC.RichPresence presence = Compose(count, nextGoal, elapsed, paused, starting, inLibrary);
+        if (sessionSetting != null) presence.Details += " · " + sessionSetting;
         // Unchanged text neither calls the client nor restarts the throttle.
         if (presence.Details == publishedDetails && presence.State == publishedState) return;
         client.SetPresence(presence);
         publishedDetails = presence.Details;
         publishedState = presence.State;
         sinceUpdate.Restart();
+    }
+
+    // Keeps the chosen session length for the presence; the next Update publishes at once.
+    public void UpdateSetting(System.Windows.Controls.ComboBoxItem item) {
+        sessionSetting = item == null ? null : Convert.ToString(item.Content);
+        sinceUpdate.Reset();
     }
 
     public void Dispose() {

@@ -1,4 +1,3 @@
-using DiscordRPC;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -46,7 +45,7 @@ public partial class Fennorio
     {
       chartDay = now.Date;
       chartMinute = (long)total.TotalMinutes;
-      var seconds = Enumerable.Range(0, 7).Select(offset => history.Seconds(offset)).ToArray();
+      var seconds = Enumerable.Range(0, 7).Select(new HistoryDay { now = now, owner = this }.TicksOn).ToArray();
       // The peak has a floor of 600000000 (the same number as TimeSpan.TicksPerMinute), so a quiet
       // week is not stretched to full height and an all-zero week never divides by zero.
       var peak = Math.Max(600000000L, seconds.Max());
@@ -168,7 +167,7 @@ public partial class Fennorio
     game.PropertyChanged += GameSelectionChanged;
     game.InFarm = true;
     games.Add(game);
-    LoadArtwork(game);
+    LoadCover(game);
     return game;
   }
   private void GameSelectionChanged(object sender,
@@ -256,65 +255,17 @@ public partial class Fennorio
       game.Image = DecodeArtwork(await new HttpClient{Timeout=TimeSpan.FromSeconds(4)}.GetByteArrayAsync(url));
     }
     catch {}
-  }
-  private async void RefreshPlaytime()
-  {
-    if (busy) return;
-    busy = true;
-    try
+    // Finds this game's url in the "id<TAB>url" lines; the last line for the game wins.
+    bool Load(string file, string lines, out string found)
     {
-      var client = new HttpClient{Timeout=TimeSpan.FromSeconds(3)};
-      client.DefaultRequestHeaders.UserAgent.ParseAdd("Fennorio");
-      foreach (var game in games.ToArray())
+      found = null;
+      foreach (var line in lines.Split('\n'))
       {
-        try
-        {
-          var response = await client.GetStringAsync(string.Format(CultureInfo.InvariantCulture,
-            "https://api.steampowered.com/IPlayerService/GetRecentlyPlayedGames/v0001/?count=0&steamid={0}",
-            Game.CommunityId(game.AccountId)));
-          // The response is split on "appid": instead of being deserialized, so each fragment
-          // holds one game's fields up to the next appid. Select is lazy, so parsing stops at the
-          // first match. A fragment with no digits makes int.Parse throw, which skips this game
-          // only.
-          var favoriteGame = response.Split(new[]{"\"appid\":"},StringSplitOptions.None).Skip(1).Select(part =>
-          {
-            var digits = part.TrimStart().TakeWhile(char.IsDigit).ToArray();
-            var appId = int.Parse(new string(digits),CultureInfo.InvariantCulture);
-            var nameMatch = Regex.Match(part,"\"name\"\\s*:\\s*\"((?:\\\\.|[^\"\\\\])*)\"");
-            var playtimeMatch = Regex.Match(part,"\"playtime_forever\"\\s*:\\s*(\\d+)");
-            var imageMatch = Regex.Match(part,"\"img_icon_url\"\\s*:\\s*\"([^\"]+)\"");
-            var image = imageMatch.Success?imageMatch.Groups[1].Value:string.Empty;
-            return new
-            {
-              AppId=appId,
-              Playtime=playtimeMatch.Success?long.Parse(playtimeMatch.Groups[1].Value,CultureInfo.InvariantCulture):0L,
-              Name=nameMatch.Success?Regex.Unescape(nameMatch.Groups[1].Value):null,
-              Artwork=!string.IsNullOrWhiteSpace(image)
-                ?"https://media.steampowered.com/steamcommunity/public/images/apps/"+appId+"/"+image+".jpg"
-                :null
-            };
-          }).FirstOrDefault(item => item.AppId==game.Id);
-          if (favoriteGame!=null)
-          {
-            // playtime_forever is read as minutes. A missing value gives zero.
-            game.SetPlaytime(TimeSpan.FromMinutes(favoriteGame.Playtime));
-            if(CloudMode)
-            {
-              game.Name=favoriteGame.Name;
-              game.ImageUri=favoriteGame.Artwork;
-            }
-          }
-        }
-        catch (Exception)
-        {
-        }
+        var tab = line.IndexOf('\t'); uint id;
+        if (tab > 0 && uint.TryParse(line.Substring(0, tab), out id) && id == game.Id) found = line.Substring(tab + 1).Trim();
       }
-      Update();
+      return !string.IsNullOrEmpty(found);
     }
-    catch (Exception)
-    {
-    }
-    finally { busy = false; nextPlaytimeRead=DateTime.UtcNow.AddSeconds(60); }
   }
   private void LoadLibrary()
   {
@@ -361,13 +312,28 @@ public partial class Fennorio
           if (target != null) target.RestoreGoal(value[1], earned);
         }
       }
+      var selection = Path.Combine(data, "selection.txt");
+      if (File.Exists(selection))
+      {
+        // The games selected before are selected again, without a refresh for each one.
+        selectingGames = true;
+        try
+        {
+          foreach (var line in File.ReadAllLines(selection))
+          {
+            uint id; var target = uint.TryParse(line, out id) ? games.FirstOrDefault(match => match.Id == id) : null;
+            if (target != null) target.Enabled = true;
+          }
+        }
+        finally { selectingGames = false; }
+      }
       Notice("Gry możesz dodać z zakładki Biblioteka gier.",false);
     }
     catch (Exception) { Notice("Nie udało się odczytać części biblioteki. Gry możesz dodać ręcznie po ID.",true); }
     Update();
     RefreshPlaytime();
   }
-  private void AddDialog()
+  private void AddGames()
   {
     var dialog = new Window {
       Owner = window, Title = "Fennorio · dodaj grę", Width = 420, Height = 320,
@@ -386,87 +352,8 @@ public partial class Fennorio
     panel.Children.Add(id);
     panel.Children.Add(new TextBlock { Text = "Nazwa (opcjonalnie)" });
     panel.Children.Add(name); panel.Children.Add(add);
-    add.Click += async (a, b) => {
-      var imported=await Game.Import(id.Text,name.Text);
-      if(imported==null){MessageBox.Show(window,"Nie udało się zaimportować danych gry.",dialog.Title,MessageBoxButton.OK,MessageBoxImage.Warning);return;}
-      dialog.Close();
-      selectingGames=true;
-      // The flag wraps the Enabled change so the handler does not refresh. The refresh and Update
-      // below run once instead, and finally clears the flag even if Insert throws.
-      try{Insert(imported).Enabled=true;}
-      finally{selectingGames=false;}
-      if(Find<ComboBox>("Filter").SelectedIndex==1)CollectionViewSource.GetDefaultView(games).Refresh();
-      Update();
-      Notice("Gra została dodana do biblioteki i naliczania.",false);
-    };
+    add.Click += new AddGameDialog { dialog = dialog, id = id, name = name, owner = this }.Confirm;
     dialog.Content = panel; dialog.ShowDialog();
-  }
-
-  private async Task Start()
-  {
-    if (!SteamReady) { Notice("Automat został rozpoczęty bez uruchomionego Steam.",true); return; }
-    var enabled = games.Where(game => game.Enabled).ToArray();
-    if (games.Count==0){Notice("Najpierw dodaj minimum jedną grę.",false);return;}
-    if (enabled.Length==0){Notice("Aby rozpocząć naliczanie godzin, zaznacz co najmniej jedną grę.",false);return;}
-    var target = sessionPaused ? session.Elapsed : TimeSpan.Zero;
-    foreach (var game in enabled)
-      if (game.GoalReached || game.SessionTicks > target.Ticks) game.ResetTime();
-    sessionPaused = false; await Task.Delay(600);
-    var failed = 0;
-    // run is captured here, so Exited handlers from this launch are ignored after a later Pause.
-    var run = generation;
-    foreach (var item in enabled)
-    {
-      try
-      {
-        item.BeginRun();
-        var process = new Process { StartInfo = new ProcessStartInfo {
-          FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SteamFarmJob.exe"),
-          WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-          Arguments = item.Id + " " + Process.GetCurrentProcess().Id,
-          UseShellExecute = false, RedirectStandardError = true, RedirectStandardInput = true,
-          RedirectStandardOutput = !CloudMode, CreateNoWindow = true
-        }, EnableRaisingEvents = true };
-        // Output lines come from a pool thread, so failed is only changed on the dispatcher. A
-        // STATUS false after the goal is reached is not a failure.
-        if (!CloudMode)process.OutputDataReceived += (sender, e) => {
-          if (string.IsNullOrWhiteSpace(e.Data)) return;
-          var value = e.Data.Split(new[] { '\t' }, 2);
-          // The cast to long comes before the multiply, because int arithmetic would overflow past
-          // about three minutes. For example, "TICK\t90" becomes 90 × 600000000 = 54000000000
-          // ticks. Negative minutes are ignored.
-          if (value.Length == 2 && value[0] == "TICK" && int.TryParse(value[1], out var minutes) && minutes >= 0) item.ReplaceTicks((long)minutes * TimeSpan.TicksPerMinute);
-          var rejected = value.Length==2 && value[0]=="STATUS" && bool.TryParse(value[1],out var ok) && !ok;
-          if (!rejected || item.GoalReached) return;
-          window.Dispatcher.BeginInvoke(new Action(() => { failed++;
-            Notice("Odrzucono skrypt gry " + item.Name + ". Uruchomisz go ponownie rozpoczynając naliczanie.", true); }));
-        };
-        if (!CloudMode)process.ErrorDataReceived += (sender, e) => { if (e.Data != null) item.AddError(e.Data); };
-        process.Exited += (sender, e) => window.Dispatcher.BeginInvoke(new Action(() => {
-          // This skips callbacks from an older run, during shutdown, and for games that Tick or
-          // Pause already removed, so EndRun and Remove run at most once per game.
-          if (closing || run != generation || !active.ContainsKey(item.Id)) return;
-          item.EndRun(); active.Remove(item.Id);
-          if (active.Count == 0) session.Stop();
-          item.State = item.GoalReached ? "Cel osiągnięty" : failed > 0 ? "Odmowa procesu" : "Przerwano";
-          Notice(item.GoalReached ? "Osiągnięto wymagany czas dla " + item.Name : "Do " + item.Name + " nie pasuje kompatybilny skrypt Steam Fennorio.", true);
-          Update();
-        }));
-        process.Start();
-        // The id is added only after Start succeeds, so a launch that throws leaves nothing in
-        // active.
-        active.Add(item.Id, process);
-        if (!CloudMode) { process.BeginOutputReadLine(); process.BeginErrorReadLine(); }
-        item.State = "Licznik uruchomiony";
-        item.AcknowledgeError();Update();
-      }
-      catch (Exception exception) { Notice("Nie udało się uruchomić gry " + item.Name + ": " + exception.Message, true); }
-    }
-    // The session clock starts only if at least one process launched.
-    if (active.Count > 0)
-    { session.Start(); nextHistorySave=DateTime.UtcNow.AddMinutes(1); Notice("Naliczanie rozpoczęte. Nie zamykaj aplikacji.",false); }
-    else session.Stop();
-    Update();
   }
 
   /// <summary>
@@ -523,7 +410,7 @@ public partial class Fennorio
     if (closing) return;
     // The session limit is checked before progress, and Pause(true) ends the run without marking
     // it paused.
-    if (active.Count>0 && durationLimit.HasValue && session.Elapsed>=durationLimit.Value)
+    if (active.Count>0 && durationLimit.HasValue && session.Elapsed - currentSessionOffset>=durationLimit.Value)
     {
       Pause(true);Notice("Zaplanowana długość sesji została osiągnięta.",true);return;
     }
@@ -569,7 +456,7 @@ public partial class Fennorio
     catch { Notice("Nie udało się zapisać celów godzinowych.",true); }
   }
 
-  public async Task Preview(bool small, string filename = null)
+  public async Task PreviewPages(bool small, string filename = null)
   {
     var pages=new Action[small?2:12];
     pages[0]=()=>Find<ListBox>("nav").SelectedIndex=2;
@@ -632,5 +519,16 @@ public partial class Fennorio
       catch (Exception error){tcs.SetException(error);}
     });
     await tcs.Task;
+  }
+
+  // Writes one captured page as a PNG into the program folder; an empty name means preview.png.
+  private Task SaveScreenshot(RenderTargetBitmap bitmap, string filename)
+  {
+    return Task.Run(() =>
+    {
+      var encoder = new PngBitmapEncoder();
+      encoder.Frames.Add(BitmapFrame.Create(bitmap));
+      using (var output = File.Create(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filename.Length == 0 ? "preview.png" : filename))) encoder.Save(output);
+    });
   }
 }

@@ -151,7 +151,7 @@ public partial class Fennorio {
     // Plakaty wiersza pobieraj dopiero, gdy jego kontener zostanie załadowany.
     tile.Setters.Add(new EventSetter(FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, args) => {
       var row=((ListBoxItem)sender).DataContext as Game[];
-      if(row!=null)foreach(var game in row)LoadArtwork(game);
+      if(row!=null)foreach(var game in row)LoadCover(game);
     })));
     shelves.ItemContainerStyle = tile;
     // One handler catches Click bubbling from every tile; only buttons tagged "CatalogAdd" act,
@@ -184,48 +184,9 @@ public partial class Fennorio {
     Find<Grid>("CatalogPage").Visibility = show ? Visibility.Visible : Visibility.Collapsed;
     Canvas.SetTop(Find<Border>("NavHighlight"), show ? 192 : 136);
     if (show) {
-      CheckCatalogAccount();
+      LoadCatalogWhenRequested();
       Find<TextBox>("CatalogSearch").Focus();
     }
-  }
-
-  async void CheckCatalogAccount() {
-    var state = Find<TextBlock>("CatalogState");
-    state.Text = "Odczyt konta…";
-    var persona = Find<TextBlock>("CatalogPersona");
-    persona.Text=catalogGames.Count+" z "+(catalogStatus ?? "…");
-    try {
-      LogOnDetails info = await Steam(() => skit.logOnDetails);
-      if (info == null) return;
-      if (info.persona != null) persona.Text = info.persona;
-      EAccountFlags flags=(EAccountFlags)info.accountFlags;
-      // Accounts with NoPasswordLogin or AdditionalUserAccount show no state text; all others are
-      // labelled as using a password.
-      state.Text=flags.HasFlag(EAccountFlags.NoPasswordLogin)||flags.HasFlag(EAccountFlags.AdditionalUserAccount)?"":"Z hasłem";
-      var farm=Find<Button>("AddNewGame");
-      farm.Content=flags.HasFlag(EAccountFlags.NoPasswordLogin)||flags.HasFlag(EAccountFlags.AdditionalUserAccount)?"Nabijarki":"Nabijarki (Z hasłem)";
-      farm.IsEnabled=true;
-      await ReloadCatalog();
-    }
-    catch (Exception exception) {
-      state.Margin=new Thickness(5,255,0,0);
-      state.Text=exception.GetType().Name+(exception.Message==null?"":": "+exception.Message);
-      // Reset loading and re-enable both buttons so the user can retry after a failure.
-      catalogLoading=false;
-      Find<Button>("CatalogRefresh").IsEnabled=true;
-      Find<Button>("AddNewGame").IsEnabled=true;
-    }
-  }
-
-  async Task ReloadCatalog() {
-    // Each reload gets a new generation, so a reload still in flight holds an older number.
-    int generation=++catalogGeneration;
-    catalogRequested=catalogLoading=true;
-    // Cleared before the await so results from an earlier load are not mixed in.
-    catalogGames.Clear();
-    catalogMinutes.Clear();
-    Find<Button>("CatalogRefresh").IsEnabled=false;
-    await RefreshNodes(await Steam(() => skit.GetLicenses()), generation);
   }
 
   long? CatalogMinutes(uint id) {
@@ -353,7 +314,7 @@ public partial class Fennorio {
         Notice("Cloud Farm zamknięty.",true);
         return;
       }
-      try{LicenseStore.Save(LicenseStore.Read());await CloudAction();}
+      try{await BeginCloudLogin();}
       catch(Exception f){Text("CloudStatus",ApiResponse.Message(f));}
     };
     cloudTimer.Tick+=async(s,e)=>{
@@ -404,19 +365,6 @@ public partial class Fennorio {
     return cloudHttp.Request(route,payload,LicenseHeaders());
   }
 
-  async Task RefreshCloud(){
-    var state=LicenseStore.Read();
-    if(!state.Valid){
-      cloudFresh=cloudRunning=cloudConnected=cloudBlocked=false;
-      UpdateCloudLogin();
-      SetControlComplete(CloudMode,"Wskaż skopiowany plik LICENCE.TXT.");
-      return;
-    }
-    cloudSnapshot=await CloudRequest("farm/status",new object[0]);
-    cloudFresh=true;
-    ApplyCloudSnapshot(false);
-  }
-
   void ApplyCloudSnapshot(bool force){
     // The snapshot must hold running, connected, blocked and games, or the dictionary indexer
     // throws.
@@ -440,7 +388,7 @@ public partial class Fennorio {
           game=new Game{Id=id,Name=(string)item["name"],InFarm=true};
           game.PropertyChanged+=GameSelectionChanged;
           games.Add(game);
-          LoadArtwork(game);
+          LoadCover(game);
         }
         // Gdy farma stoi, cele z serwera wczytuje tylko pierwszy odczyt, by nie nadpisywać zmian w oknie.
         if(!cloudInitialized||cloudRunning||force){
@@ -463,31 +411,5 @@ public partial class Fennorio {
     }finally{selectingGames=wasSelecting;}
     if(displayingCloud)System.Windows.Data.CollectionViewSource.GetDefaultView(games).Refresh();
     UpdateCloudLogin();
-  }
-
-  async Task CloudAction(){
-    // No snapshot or idle means connect, a running farm means stop, and connected but idle means
-    // disconnect.
-    string action=cloudSnapshot==null?"connect":Convert.ToBoolean(cloudSnapshot["running"])?"stop":Convert.ToBoolean(cloudSnapshot["connected"])?"disconnect":"connect";
-    var state=LicenseStore.Read();
-    object payload;
-    if(action=="connect"){
-      int cards=SteamRoute.FabularIdleCards(SteamRoute.OpenAccountFlags());
-      string mode=SteamRoute.PageMode.ToString();
-      var chosen=new List<uint>();
-      var localFarm=LoadFarmState();
-      // Only saved games that are also on the dashboard are sent, in the saved order.
-      foreach(Dictionary<string,object> item in (IList)localFarm["games"]){
-        var game=games.FirstOrDefault(x=>x.Id==Convert.ToUInt32(item["id"]));
-        if(game==null)continue;
-        chosen.Add(game.Id);
-      }
-      payload=new Dictionary<string,object>(){
-        {"cards",cards},{"login",mode},{"games",chosen.ToArray()}
-      };
-    }else payload=action=="disconnect"?(object)new Dictionary<string,object>{{"restore",true}}:new object[0];
-    await CloudRequest("farm/control",new Dictionary<string,object>{{action,payload}});
-    // Refresh so the flags and the next action reflect the server's new state.
-    await RefreshCloud();
   }
 }

@@ -11,7 +11,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 
-public partial class Fennorio : Window {
+public partial class Fennorio {
     private sealed partial class GameMenu {
         public void OpenGameOptions(object s, RoutedEventArgs e) {
             Button button = e.OriginalSource as Button;
@@ -79,6 +79,15 @@ public partial class Fennorio : Window {
         }
     }
 
+    private sealed partial class GameMenu {
+        public Popup libraryPopup, gamePopup, settingsPopup;
+        public Owner fc;
+
+        public sealed class Owner {
+            public Fennorio fa;
+        }
+    }
+
     private sealed class PopupEscape {
         public Popup popup;
 
@@ -93,7 +102,7 @@ public partial class Fennorio : Window {
 
     private async void ToggleFarm(object s, RoutedEventArgs e) {
         if (CloudMode) {
-            await CloudAction();
+            await SetCloudRunning();
             return;
         }
         if (active.Count > 0) {
@@ -105,7 +114,7 @@ public partial class Fennorio : Window {
         durationLimit = Find<ComboBox>("Duration").SelectedIndex != 0
             ? session.Elapsed.Add(TimeSpan.FromHours(new[] { 0, 1, 4, 8 }[Find<ComboBox>("Duration").SelectedIndex]))
             : default(TimeSpan?);
-        await Start();
+        await JsonStart();
     }
 
     private sealed class HistoryDay {

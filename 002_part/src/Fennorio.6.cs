@@ -126,13 +126,13 @@ public partial class Fennorio
         window.Close();
     }
 
-    private sealed partial class SelfCheck
+    private sealed partial class LaunchChecks
     {
         public Fennorio ui;
         public int checkResult;
         public bool small;
 
-        public async void Run(object sender, RoutedEventArgs e)
+        public async void CatalogTest(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -167,7 +167,7 @@ public partial class Fennorio
             }
         }
 
-        public async void GoalPreview(object sender, RoutedEventArgs e)
+        public async void PreviewGoal(object sender, RoutedEventArgs e)
         {
             // Waits up to 50 × 100 ms = 5 s for playtime loading. With an empty library no goal is
             // set, but the preview is still saved.
@@ -177,7 +177,7 @@ public partial class Fennorio
             await ui.Preview(false, null);
         }
 
-        public void Filters(object sender, RoutedEventArgs e)
+        public void UiTest(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -48,7 +48,7 @@ public partial class Fennorio{
   cloudQrImage=new Image{Width=280,Height=280};
   panel.Children.Add(cloudLoginStatus);panel.Children.Add(cloudQrImage);
   // Clearing these on close lets later status updates see that the window is gone.
-  cloudLoginWindow.Content=panel;cloudLoginWindow.Closed+=delegate{cloudLoginWindow=null;cloudQrImage=null;cloudLoginStatus=null;cloudLoginLogged=null;};
+  cloudLoginWindow.Content=panel;cloudLoginWindow.Closed+=delegate{cloudLoginWindow=null;cloudQrImage=null;cloudLoginStatus=null;displayedQr=null;};
   cloudLoginWindow.Show();cloudRequestPending=true;
   try{
    await CloudRequest("login",new{});

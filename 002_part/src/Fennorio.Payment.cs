@@ -10,5 +10,5 @@ public partial class Fennorio
     /// <summary>
     /// Async void so it fits the Click handler signature.
     /// </summary>
-    async void CloudLogin_Click(object s, RoutedEventArgs e) => await ShowCloudLogin();
+    async void CloudLogin_Click(object s, RoutedEventArgs e) => await BeginCloudLogin();
 }

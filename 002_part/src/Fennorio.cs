@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -208,12 +209,14 @@ public partial class Fennorio
         {
             Game selected = Find<ListBox>("Games").SelectedItem as Game;
             if (CloudMode && selected != null) await SetCloudFarmingAsync(new Dictionary<uint, bool> { { selected.Id, !selected.Enabled } }, false);
+            else if (!CloudMode && selected != null && selected.Editable) selected.Enabled = !selected.Enabled;
             gamePopup.IsOpen = false;
         };
         Find<Button>("RemoveGame").Click += async delegate
         {
             Game selected = Find<ListBox>("Games").SelectedItem as Game;
             if (CloudMode && selected != null) await RemoveCloudGameAsync(new[] { selected }, false);
+            else if (!CloudMode) RemoveFromFarm(selected);
             gamePopup.IsOpen = false;
         };
         Find<Button>("ClearGoal").Click += delegate { ClearGoal(Find<ListBox>("Games").SelectedItem as Game); gamePopup.IsOpen = false; };
@@ -295,6 +298,9 @@ public partial class Fennorio
             }
         };
         ticker.Tick += delegate { Tick(); };
+        ticker.Start();
+        discordStatus = new DiscordStatus();
+        window.Loaded += StartCloud;
         window.Closing += delegate
         {
             CloseLicensing();
@@ -332,7 +338,7 @@ public partial class Fennorio
                 sessionPaused, busy, Find<Grid>("CatalogPage").IsVisible);
         }
         RefreshAccountCard();
-        CheckCatalogAccount();
+        LoadCatalogWhenRequested();
         Find<ListBox>("CatalogShelves").Tag = !busy && active.Count == 0;
         Text("FooterMode", busy ? "Uruchamianie gier…" : active.Count > 0 ? "Naliczanie godzin…" : "Oczekiwanie");
         // Polish plural rules: 1 takes the singular, counts ending in 2–4 (but not 12–14) take
@@ -399,5 +405,62 @@ public partial class Fennorio
         // refresh.
         if (Find<ComboBox>("Filter").SelectedIndex == 1) view.Refresh();
         Update();
+    }
+
+    async Task RefreshGames()
+    {
+        if (CloudMode)
+        {
+            await RefreshCloud();
+            return;
+        }
+        // At start the list is empty, and saving then would wipe goals.tsv.
+        if (games.Count > 0) SaveGoals();
+        LoadLibrary();
+    }
+
+    async Task StoreSelectionAsync()
+    {
+        Find<Popup>("LibraryPopup").IsOpen = false;
+        if (diagnosticMode) return;
+        string[] ids = games.Where(g => g.Enabled).Select(g => g.Id.ToString()).ToArray();
+        try
+        {
+            await Task.Run(delegate
+            {
+                Directory.CreateDirectory(data);
+                string path = Path.Combine(data, "selection.txt");
+                string temp = path + ".tmp";
+                // As with goals.tsv, a failed write leaves the old selection intact.
+                File.WriteAllLines(temp, ids);
+                if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
+            });
+        }
+        catch { Notice("Nie udało się zapisać zaznaczonych gier."); }
+    }
+
+    void ClearGoal(Game game)
+    {
+        if (game == null || !game.Editable) return;
+        game.GoalText = "";
+        SaveGoals();
+    }
+
+    void CopySelectedGameId(Game game)
+    {
+        if (game == null) return;
+        try
+        {
+            Clipboard.SetText(game.Id.ToString());
+            Notice("Skopiowano ID gry.");
+        }
+        catch (ExternalException) { Notice("Schowek jest zajęty. Spróbuj ponownie."); }
+    }
+
+    async Task ToggleSessionAsync()
+    {
+        if (CloudMode) await SetCloudRunning();
+        else if (active.Count > 0) Pause(false);
+        else await JsonStart();
     }
 }

@@ -27,7 +27,8 @@ public sealed class LicenseApi : IDisposable {
                     return BitConverter.ToString(sha.ComputeHash(certificate.GetRawCertData())).Replace("-", "") == "8FC28A17F44F2ACA8BF8D5D25A0F5FC138E074CF7E4DF7796B3660978E1FADEC";
             }
         };
-        client = new HttpClient(handler) { BaseAddress = new Uri("https://203.0.113.7:8443/"), Timeout = TimeSpan.FromSeconds(15) };
+        // FENNORIO_SERVER (host:port) points the client at another server; the pin above still holds.
+        client = new HttpClient(handler) { BaseAddress = new Uri("https://" + (Environment.GetEnvironmentVariable("FENNORIO_SERVER") ?? "203.0.113.7:8443") + "/"), Timeout = TimeSpan.FromSeconds(15) };
     }
     public async Task<Dictionary<string, object>> Request(string route, object payload, Dictionary<string, string> headers) {
         // A null payload sends GET; otherwise the payload goes as a JSON POST.
@@ -45,4 +46,11 @@ public sealed class LicenseApi : IDisposable {
         }
     }
     public void Dispose() { client.Dispose(); }
+}
+
+public static class ApiResponse {
+    // A refusal from the server keeps its text; any other failure counts as a lost connection.
+    public static string Message(Exception error) {
+        return error is InvalidOperationException ? error.Message : "Brak połączenia z VPS. Trwa ponawianie…";
+    }
 }
