@@ -175,6 +175,7 @@ public partial class Fennorio
   {
     // selectingGames suppresses the refresh while the code itself changes Enabled.
     if (e.PropertyName != "Enabled" || selectingGames) return;
+    if (!CloudMode) _ = StoreSelectionAsync();
     // Filter index 1 depends on Enabled, so the view must be re-filtered.
     if (Find<ComboBox>("Filter").SelectedIndex==1)
       CollectionViewSource.GetDefaultView(games).Refresh();

@@ -198,7 +198,7 @@ public partial class Fennorio {
   void FilterCatalog() {
     string filter = Find<TextBox>("CatalogSearch").Text.Trim();
     var filtered = catalogGames.Where(g =>
-      filter.Length == 0 || (g.Name ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+      filter.Length == 0 || (g.Name ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0 || g.Id.ToString().Contains(filter)).ToList();
     var shelves = new List<Game[]>();
     // Rows of at most four: 10 matches give rows of 4, 4 and 2.
     for (int i = 0; i < filtered.Count; i += 4) shelves.Add(filtered.GetRange(i, Math.Min(4, filtered.Count-i)).ToArray());

@@ -90,7 +90,7 @@ public partial class Fennorio
     {
         if (!CloudMode || cloudRunning || !CloudEditable()) return;
         // Duration indexes 0–3 are no limit, 1 h, 8 h and 24 h.
-        await SendCloudChange("duration", new { hours = new[] { 0, 1, 8, 24 }[Find<ComboBox>("Duration").SelectedIndex] }, true);
+        await SendCloudChange("duration", new { hours = new[] { 0, 1, 8, 24 }[Find<ComboBox>("Duration").SelectedIndex] }, false);
     }
 
     async Task SetCloudFarmingAsync(Dictionary<uint, bool> changes, bool force = true)

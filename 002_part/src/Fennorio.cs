@@ -201,7 +201,7 @@ public partial class Fennorio
             while (source != null && !(source is ButtonBase)) source = VisualTreeHelper.GetParent(source);
             if (source is CheckBox)
             {
-                if (!CloudMode) gamePopup.IsOpen = true;
+                if (!CloudMode) { Find<ListBox>("Games").SelectedItem = ((CheckBox)source).DataContext; gamePopup.IsOpen = true; }
                 else window.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate { _ = SetCloudFarmingAsync(null); }));
             }
         }));
@@ -239,7 +239,7 @@ public partial class Fennorio
             if (discordStatus != null) discordStatus.UpdateSetting(Find<ComboBox>("Duration").SelectedItem as ComboBoxItem);
             await ToggleSessionAsync();
         };
-        Find<CheckBox>("SelectVisible").Click += delegate { ToggleVisibleGames(); };
+        Find<CheckBox>("SelectVisible").Click += async delegate { ToggleVisibleGames(); if (!CloudMode) await StoreSelectionAsync(); };
         InitializeCatalog();
         InitializeCloudDashboard();
         InitializeLicensing();
@@ -430,10 +430,15 @@ public partial class Fennorio
             {
                 Directory.CreateDirectory(data);
                 string path = Path.Combine(data, "selection.txt");
-                string temp = path + ".tmp";
+                // Each save has a temp file of its own, since saves may follow each other quickly.
+                string temp = Path.Combine(data, "selection." + Guid.NewGuid().ToString("N") + ".tmp");
                 // As with goals.tsv, a failed write leaves the old selection intact.
-                File.WriteAllLines(temp, ids);
-                if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
+                try
+                {
+                    File.WriteAllLines(temp, ids);
+                    if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
+                }
+                finally { if (File.Exists(temp)) File.Delete(temp); }
             });
         }
         catch { Notice("Nie udało się zapisać zaznaczonych gier."); }
