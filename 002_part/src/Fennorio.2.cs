@@ -218,19 +218,20 @@ public partial class Fennorio
   }
   private async void LoadArtwork(Game game)
   {
+    var client = new HttpClient{Timeout=TimeSpan.FromSeconds(4)};
     try
     {
       var cache = Path.Combine(data, "artwork-cache.json");
       var text = File.Exists(cache) ? File.ReadAllText(cache) : "{}"; string url;
       if (!Load(cache, text, out url))
       {
-        var response = await new HttpClient {Timeout=TimeSpan.FromSeconds(4)}.GetStringAsync(
+        var response = await client.GetStringAsync(
           "https://store.steampowered.com/api/appdetails?appids="+game.Id+"&filters=basic");
         url = ArtworkUrl(response, game.Id);
         if (url == null) return;
         // The image is set before caching, so a cache write failure still leaves the artwork
         // shown.
-        game.Image = DecodeArtwork(await new HttpClient{Timeout=TimeSpan.FromSeconds(4)}.GetByteArrayAsync(url));
+        game.Image = DecodeArtwork(await client.GetByteArrayAsync(url));
         try
         {
           Directory.CreateDirectory(data);
@@ -253,9 +254,10 @@ public partial class Fennorio
         catch (IOException) { return; }
         return;
       }
-      game.Image = DecodeArtwork(await new HttpClient{Timeout=TimeSpan.FromSeconds(4)}.GetByteArrayAsync(url));
+      game.Image = DecodeArtwork(await client.GetByteArrayAsync(url));
     }
     catch {}
+    finally { client.Dispose(); }
     // Finds this game's url in the "id<TAB>url" lines; the last line for the game wins.
     bool Load(string file, string lines, out string found)
     {

@@ -310,6 +310,7 @@ public partial class Fennorio {
         cloudConnected=false;
         cloudSnapshot=null;
         games.Clear();
+        Find<RadioButton>("ModeStandard").IsChecked=true;
         SwitchCloudDashboard(false);
         Notice("Cloud Farm zamknięty.",true);
         return;

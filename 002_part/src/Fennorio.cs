@@ -322,7 +322,7 @@ public partial class Fennorio
                 if (games.Count > 0) Find<ListBox>("Games").SelectedIndex = 0;
                 Update();
             }
-            catch (Exception exception) { if (diagnosticMode) Environment.FailFast("Fennorio nie uruchomił listy gier.", exception); }
+            catch (Exception exception) { if (diagnosticMode) Environment.FailFast("Fennorio nie uruchomił listy gier.", exception); else Notice("Nie udało się wczytać listy gier.", true); }
         };
     }
 

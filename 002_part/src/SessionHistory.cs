@@ -7,6 +7,7 @@ sealed class SessionHistory {
     private long recordedTicks;
     private long storedTicks;
     private bool hasChanges;
+    private bool unreadable;
 
     public SessionHistory(string dataFolder) {
         // Lines that are malformed, negative or above 26 hours are skipped one by one, so one bad
@@ -27,7 +28,9 @@ sealed class SessionHistory {
             // Total starts from the sum of all loaded days, not zero.
             storedTicks = dailyTicks.Values.Sum();
         } catch (System.IO.IOException) {
+            unreadable = true;
         } catch (UnauthorizedAccessException) {
+            unreadable = true;
         }
     }
 
@@ -59,6 +62,8 @@ sealed class SessionHistory {
 
     public void Save() {
         if (!hasChanges) return;
+        // A history file that could not be read is never replaced, or its past days would be lost.
+        if (unreadable) throw new System.IO.IOException("The history file could not be read, so it is not replaced.");
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
         string temp = file + ".tmp";
         System.IO.File.WriteAllLines(temp, dailyTicks.Select(day =>

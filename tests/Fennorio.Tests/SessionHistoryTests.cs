@@ -34,6 +34,20 @@ public class SessionHistoryTests : IDisposable
     }
 
     [Fact]
+    public void AHistoryFileThatCouldNotBeReadIsNotReplaced()
+    {
+        Directory.CreateDirectory(folder);
+        var file = Path.Combine(folder, "activity.tsv");
+        File.WriteAllLines(file, new[] { "2026-11-14\t" + TimeSpan.FromHours(3).Ticks });
+        SessionHistory history;
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            history = new SessionHistory(folder);
+        history.Record(TimeSpan.FromHours(1), midnight.AddHours(12));
+        Assert.Throws<IOException>(() => history.Save());
+        Assert.Equal(TimeSpan.FromHours(3), new SessionHistory(folder).Total);
+    }
+
+    [Fact]
     public void BadLinesAreSkippedOneByOne()
     {
         Directory.CreateDirectory(folder);
