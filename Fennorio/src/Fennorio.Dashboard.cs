@@ -45,11 +45,11 @@ public partial class Fennorio
     {
       chartDay = now.Date;
       chartMinute = (long)total.TotalMinutes;
-      var seconds = Enumerable.Range(0, 7).Select(new HistoryDay { now = now, owner = this }.TicksOn).ToArray();
-      // The peak has a floor of 600000000 (the same number as TimeSpan.TicksPerMinute), so a quiet
-      // week is not stretched to full height and an all-zero week never divides by zero.
-      var peak = Math.Max(600000000L, seconds.Max());
-      var points = seconds.Select((value, index) =>
+      var ticks = Enumerable.Range(0, 7).Select(new HistoryDay { now = now, owner = this }.TicksOn).ToArray();
+      // The peak has a floor of one minute, so a quiet week is not stretched to full height and an
+      // all-zero week never divides by zero.
+      var peak = Math.Max(TimeSpan.TicksPerMinute, ticks.Max());
+      var points = ticks.Select((value, index) =>
       new Point(index * 12.5, 38 - 34d * value / peak)).ToArray();
       var area = new StreamGeometry();
       var line = new StreamGeometry();
@@ -121,9 +121,9 @@ public partial class Fennorio
     Text("Account", steamId);
     // The old avatar is cleared first, so a new account without a cached file shows none.
     var avatar = Find<Rectangle>("AccountAvatar"); avatar.Fill = null;
-    try { using (var process = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"))
+    try { using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"))
     {
-      var steamPath = process == null ? null : process.GetValue("SteamPath") as string;
+      var steamPath = key == null ? null : key.GetValue("SteamPath") as string;
       if (string.IsNullOrEmpty(steamPath)) return;
       foreach (var extension in new[]{".png",".jpg"})
       {
@@ -205,9 +205,9 @@ public partial class Fennorio
     var entry=app as Dictionary<string,object>;
     // Anything but success == true, including a missing key, yields null.
     if (entry==null||!entry.ContainsKey("success")||!object.Equals(entry["success"],true))return null;
-    object data;
-    if (!entry.TryGetValue("data",out data))return null;
-    var game=data as Dictionary<string,object>;
+    object details;
+    if (!entry.TryGetValue("data",out details))return null;
+    var game=details as Dictionary<string,object>;
     if (game==null || !game.TryGetValue("header_image",out app))return null;
     var url=app as string; Uri uri;
     // Only an absolute https URL on a subdomain of these hosts is accepted. The leading dot
@@ -223,7 +223,7 @@ public partial class Fennorio
     {
       var cache = Path.Combine(data, "artwork-cache.json");
       var text = File.Exists(cache) ? File.ReadAllText(cache) : "{}"; string url;
-      if (!Load(cache, text, out url))
+      if (!TryFindUrl(text, out url))
       {
         var response = await client.GetStringAsync(
           "https://store.steampowered.com/api/appdetails?appids="+game.Id+"&filters=basic");
@@ -235,7 +235,7 @@ public partial class Fennorio
         try
         {
           Directory.CreateDirectory(data);
-          var catalog = new List<string>();
+          var entries = new List<string>();
           if (File.Exists(cache))
           foreach (var line in File.ReadAllLines(cache))
           {
@@ -245,11 +245,11 @@ public partial class Fennorio
             // keeping the newest 500.
             uint id;
             if (tab <= 0 || !uint.TryParse(line.Substring(0, tab), out id) || id == game.Id) continue;
-            catalog.Add(line);
+            entries.Add(line);
           }
-          catalog.Add(game.Id + "\t" + url);
-          File.AppendAllText(cache, catalog[catalog.Count - 1] + "\n");
-          if (catalog.Count > 500) File.WriteAllLines(cache, catalog.Skip(catalog.Count - 500));
+          entries.Add(game.Id + "\t" + url);
+          File.AppendAllText(cache, entries[entries.Count - 1] + "\n");
+          if (entries.Count > 500) File.WriteAllLines(cache, entries.Skip(entries.Count - 500));
         }
         catch (IOException) { return; }
         return;
@@ -259,7 +259,7 @@ public partial class Fennorio
     catch {}
     finally { client.Dispose(); }
     // Finds this game's url in the "id<TAB>url" lines; the last line for the game wins.
-    bool Load(string file, string lines, out string found)
+    bool TryFindUrl(string lines, out string found)
     {
       found = null;
       foreach (var line in lines.Split('\n'))
@@ -305,14 +305,14 @@ public partial class Fennorio
       {
         // Goals are applied after all inserts, because only games already in the list can receive
         // one. Lines with two columns get earned 0. Other shapes or bad numbers are skipped.
-        foreach (var lines in File.ReadAllLines(goals))
+        foreach (var line in File.ReadAllLines(goals))
         {
           Game target = null;
-          var value = lines.Split('\t');
+          var fields = line.Split('\t');
           long earned = 0;
-          if ((value.Length == 2 || (value.Length == 3 && long.TryParse(value[2], out earned))) && uint.TryParse(value[0], out var id))
+          if ((fields.Length == 2 || (fields.Length == 3 && long.TryParse(fields[2], out earned))) && uint.TryParse(fields[0], out var id))
             target = games.FirstOrDefault(match => match.Id == id);
-          if (target != null) target.RestoreGoal(value[1], earned);
+          if (target != null) target.RestoreGoal(fields[1], earned);
         }
       }
       var selection = Path.Combine(data, "selection.txt");

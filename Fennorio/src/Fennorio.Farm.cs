@@ -100,23 +100,23 @@ public partial class Fennorio {
     // Named mutex in the Local namespace: a second instance in the same session exits with 0 and
     // opens no window.
     using(var mutex=new System.Threading.Mutex(true,"Local.Fennorio.TestApp",out bool created)){
-      var app=new LaunchChecks();
+      var checks=new LaunchChecks();
       if(!created)return 0;
       var wpf=new Application();
-      app.ui=new Fennorio(args.Any(arg=>arg.StartsWith("--preview")||arg.EndsWith("-test")));
-      app.checkResult=0;;
+      checks.ui=new Fennorio(args.Any(arg=>arg.StartsWith("--preview")||arg.EndsWith("-test")));
+      checks.checkResult=0;
       // Test hooks run on Loaded so the visual tree exists; checkResult becomes the process exit
       // code.
-      if(args.Contains("--catalog-test"))app.ui.window.Loaded+=app.CatalogTest;
-      if(args.Contains("--preview-goal"))app.ui.window.Loaded+=app.PreviewGoal;
-      if(args.Contains("--playtime-test"))app.ui.window.Loaded+=app.PlaytimeTest;
-      if(args.Contains("--artwork-test"))app.ui.window.Loaded+=app.ArtworkTest;
-      if(args.Contains("--ui-test"))app.ui.window.Loaded+=app.UiTest;
-      app.small=args.Contains("--preview-small");
-      if(app.small){app.ui.window.Width=1100;app.ui.window.Height=619;}
-      if(args.Contains("--preview")||app.small)app.ui.window.Loaded+=app.Preview;
-      wpf.Run(app.ui.window);
-      return app.checkResult;
+      if(args.Contains("--catalog-test"))checks.ui.window.Loaded+=checks.CatalogTest;
+      if(args.Contains("--preview-goal"))checks.ui.window.Loaded+=checks.PreviewGoal;
+      if(args.Contains("--playtime-test"))checks.ui.window.Loaded+=checks.PlaytimeTest;
+      if(args.Contains("--artwork-test"))checks.ui.window.Loaded+=checks.ArtworkTest;
+      if(args.Contains("--ui-test"))checks.ui.window.Loaded+=checks.UiTest;
+      checks.small=args.Contains("--preview-small");
+      if(checks.small){checks.ui.window.Width=1100;checks.ui.window.Height=619;}
+      if(args.Contains("--preview")||checks.small)checks.ui.window.Loaded+=checks.Preview;
+      wpf.Run(checks.ui.window);
+      return checks.checkResult;
     }
   }
   // Kontrolki są w CANVAS z absolutnym rozmieszczeniem: nie zgadujemy kolejności potomków.
@@ -226,16 +226,16 @@ public partial class Fennorio {
       bool removed = fields[0].StartsWith("-", StringComparison.Ordinal);
       // "620<TAB>Portal 2" adds, "-620" records a removal as null, and id 0 or unparsable ids are
       // skipped; a later line for the same id wins.
-      uint added; if (uint.TryParse(removed ? fields[0].Substring(1) : fields[0], out added) && added > 0 && (removed || fields.Length == 2)) result[added] = removed ? null : fields[1];
+      uint id; if (uint.TryParse(removed ? fields[0].Substring(1) : fields[0], out id) && id > 0 && (removed || fields.Length == 2)) result[id] = removed ? null : fields[1];
     }
     farmMembership = result;
   }
 
   bool IncludeInstalledGame(uint id) {
     // Gra usunięta z nabijarki nie wraca przy odczycie zainstalowanych gier.
-    string ignored;
+    string name;
     // Ids absent from the list are included; only a recorded removal (null) excludes them.
-    return !farmMembership.TryGetValue(id, out ignored) || ignored != null;
+    return !farmMembership.TryGetValue(id, out name) || name != null;
   }
 
   bool SetFarmMembership(uint id, string name) {
@@ -316,13 +316,13 @@ public partial class Fennorio {
         return;
       }
       try{await BeginCloudLogin();}
-      catch(Exception f){Text("CloudStatus",ApiResponse.Message(f));}
+      catch(Exception error){Text("CloudStatus",ApiResponse.Message(error));}
     };
     cloudTimer.Tick+=async(s,e)=>{
-      try{await RefreshCloud();}catch(Exception f){Text("CloudStatus",ApiResponse.Message(f));}
+      try{await RefreshCloud();}catch(Exception error){Text("CloudStatus",ApiResponse.Message(error));}
       if(displayingCloud)Update();
     };
-    window.Loaded+=async(s,e)=>{try{await RefreshCloud();}catch(Exception f){Text("CloudStatus",ApiResponse.Message(f));}};
+    window.Loaded+=async(s,e)=>{try{await RefreshCloud();}catch(Exception error){Text("CloudStatus",ApiResponse.Message(error));}};
   }
 
   void SwitchCloudDashboard(bool remote){

@@ -23,12 +23,12 @@ public partial class Fennorio {
             libraryPopup.IsOpen = false;
             gamePopup.DataContext = game;
             gamePopup.PlacementTarget = button;
-            fc.fa.Find<Button>("ToggleGame").Content = game.Enabled ? "Odznacz grę" : "Zaznacz grę";
-            fc.fa.Find<Button>("ToggleGame").IsEnabled = game.Editable;
-            fc.fa.Find<Button>("RemoveGame").IsEnabled = !fc.fa.busy && (!fc.fa.CloudMode || !fc.fa.cloudRunning);
-            fc.fa.Find<Button>("ClearGoal").IsEnabled = game.Editable && !string.IsNullOrWhiteSpace(game.GoalText);
+            owner.fennorio.Find<Button>("ToggleGame").Content = game.Enabled ? "Odznacz grę" : "Zaznacz grę";
+            owner.fennorio.Find<Button>("ToggleGame").IsEnabled = game.Editable;
+            owner.fennorio.Find<Button>("RemoveGame").IsEnabled = !owner.fennorio.busy && (!owner.fennorio.CloudMode || !owner.fennorio.cloudRunning);
+            owner.fennorio.Find<Button>("ClearGoal").IsEnabled = game.Editable && !string.IsNullOrWhiteSpace(game.GoalText);
             gamePopup.IsOpen = true;
-            (game.Editable ? fc.fa.Find<Button>("ToggleGame") : fc.fa.Find<Button>("CopyGameId")).Focus();
+            (game.Editable ? owner.fennorio.Find<Button>("ToggleGame") : owner.fennorio.Find<Button>("CopyGameId")).Focus();
             e.Handled = true;
         }
 
@@ -41,7 +41,7 @@ public partial class Fennorio {
         public void RemoveGame(object s, RoutedEventArgs e) {
             Game game = (Game)gamePopup.DataContext;
             gamePopup.IsOpen = false;
-            fc.fa.RemoveFromFarm(game);
+            owner.fennorio.RemoveFromFarm(game);
         }
 
         public void ClearGoal(object s, RoutedEventArgs e) {
@@ -49,7 +49,7 @@ public partial class Fennorio {
             gamePopup.IsOpen = false;
             if (game.Editable) {
                 game.GoalText = "";
-                fc.fa.SaveGoals();
+                owner.fennorio.SaveGoals();
             }
         }
 
@@ -58,9 +58,9 @@ public partial class Fennorio {
             gamePopup.IsOpen = false;
             try {
                 Clipboard.SetText(game.Id.ToString());
-                fc.fa.Notice("Skopiowano ID gry.", true);
+                owner.fennorio.Notice("Skopiowano ID gry.", true);
             } catch (ExternalException) {
-                fc.fa.Notice("Schowek jest zajęty. Spróbuj ponownie.", true);
+                owner.fennorio.Notice("Schowek jest zajęty. Spróbuj ponownie.", true);
             }
         }
 
@@ -70,21 +70,21 @@ public partial class Fennorio {
 
         public async void ReloadLibrary(object s, RoutedEventArgs e) {
             libraryPopup.IsOpen = false;
-            if (fc.fa.CloudMode) {
-                await fc.fa.RefreshCloud();
+            if (owner.fennorio.CloudMode) {
+                await owner.fennorio.RefreshCloud();
             } else {
-                fc.fa.SaveGoals();
-                fc.fa.LoadLibrary();
+                owner.fennorio.SaveGoals();
+                owner.fennorio.LoadLibrary();
             }
         }
     }
 
     private sealed partial class GameMenu {
         public Popup libraryPopup, gamePopup, settingsPopup;
-        public Owner fc;
+        public Owner owner;
 
         public sealed class Owner {
-            public Fennorio fa;
+            public Fennorio fennorio;
         }
     }
 
@@ -114,7 +114,7 @@ public partial class Fennorio {
         durationLimit = Find<ComboBox>("Duration").SelectedIndex != 0
             ? session.Elapsed.Add(TimeSpan.FromHours(new[] { 0, 1, 4, 8 }[Find<ComboBox>("Duration").SelectedIndex]))
             : default(TimeSpan?);
-        await JsonStart();
+        await StartSession();
     }
 
     private sealed class HistoryDay {

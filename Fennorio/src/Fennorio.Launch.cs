@@ -10,11 +10,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using WpfCanvas = System.Windows.Controls.Canvas;
 
 public partial class Fennorio
 {
-    private async Task JsonStart()
+    private async Task StartSession()
     {
         if (!LicenseValid)
         {
@@ -138,8 +137,8 @@ public partial class Fennorio
             {
                 ui.Find<Button>("NavLibrary").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 // Waits up to 180 × 100 ms = 18 s for the catalog to load.
-                for (int exactWait = 0; exactWait < 180 && ui.catalogLoading; exactWait++) await Task.Delay(100);
-                if (ui.catalogLoading || ui.catalogGames.Count == 0 || ui.Find<WpfCanvas>("DashboardPage").IsVisible) throw new InvalidOperationException();
+                for (int wait = 0; wait < 180 && ui.catalogLoading; wait++) await Task.Delay(100);
+                if (ui.catalogLoading || ui.catalogGames.Count == 0 || ui.Find<Canvas>("DashboardPage").IsVisible) throw new InvalidOperationException();
                 // Only a game not already in the library is chosen, so the add button really
                 // inserts it.
                 Game chosen = ui.catalogGames.FirstOrDefault(g => !ui.games.Any(existing => existing.Id == g.Id));
@@ -153,7 +152,7 @@ public partial class Fennorio
                 add.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 if (!chosen.Enabled || !ui.games.Contains(chosen)) throw new InvalidOperationException();
                 ui.Find<Button>("NavDashboard").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                if (!ui.Find<WpfCanvas>("DashboardPage").IsVisible || !ui.Find<Button>("Start").IsEnabled || ui.active.Count != 0) throw new InvalidOperationException();
+                if (!ui.Find<Canvas>("DashboardPage").IsVisible || !ui.Find<Button>("Start").IsEnabled || ui.active.Count != 0) throw new InvalidOperationException();
                 ui.Find<TextBox>("CatalogSearch").Clear();
                 ui.Find<Button>("NavLibrary").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await ui.Preview(false, "preview-library.png");

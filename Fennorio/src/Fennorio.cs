@@ -466,6 +466,6 @@ public partial class Fennorio
     {
         if (CloudMode) await SetCloudRunning();
         else if (active.Count > 0) Pause(false);
-        else await JsonStart();
+        else await StartSession();
     }
 }

@@ -16,13 +16,13 @@ sealed class SessionHistory {
         if (!System.IO.File.Exists(file)) return;
         try {
             foreach (string line in System.IO.File.ReadAllLines(file)) {
-                string[] f = line.Split('\t');
+                string[] fields = line.Split('\t');
                 DateTime day;
                 long ticks;
-                if (f.Length == 2 && DateTime.TryParseExact(f[0], "yyyy-MM-dd",
+                if (fields.Length == 2 && DateTime.TryParseExact(fields[0], "yyyy-MM-dd",
                         System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None, out day) &&
-                    long.TryParse(f[1], out ticks) && ticks >= 0 && ticks <= TimeSpan.FromHours(26).Ticks)
+                    long.TryParse(fields[1], out ticks) && ticks >= 0 && ticks <= TimeSpan.FromHours(26).Ticks)
                     dailyTicks[day] = ticks;
             }
             // Total starts from the sum of all loaded days, not zero.

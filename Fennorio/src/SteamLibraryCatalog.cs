@@ -93,11 +93,11 @@ internal static class SteamLibraryCatalog {
             // An entry that is present but null is an excluded type. An app with no entry is still
             // listed under the fallback name.
             if (names.TryGetValue(appId, out name) && name == null) continue;
-            long seconds;
+            long minutes;
             r.Games.Add(new Entry {
                 Id = appId,
                 Name = name ?? "Steam " + appId,
-                Minutes = openedByUser.TryGetValue(appId, out seconds) ? (long?)seconds : null
+                Minutes = openedByUser.TryGetValue(appId, out minutes) ? (long?)minutes : null
             });
         }
         r.Status = (licensesRead ? "Biblioteka konta Steam  ·  " : "Odczyt częściowy  ·  ") +

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
-// The engine as JsonStart runs it: one app id, the first output line, then STOP on standard input.
+// The engine as StartSession runs it: one app id, the first output line, then STOP on standard input.
 public class EngineTests
 {
     static Process Start(string arguments, string user, string apps)
