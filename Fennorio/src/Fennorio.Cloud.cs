@@ -110,7 +110,7 @@ public partial class Fennorio
             }
             finally { selectingGames = false; }
         }
-        await SendCloudChange("games", new { games = games.Where(g => g.Enabled).Select(g => new { id = g.Id, name = g.Name, hours = g.GoalHours == null ? 0.0 : (double)g.GoalHours.Value }).ToArray() }, force);
+        await SendCloudChange("games", new { games = games.Where(g => g.Enabled).Select(g => new { id = g.Id, name = g.Name, hours = g.GoalHours == null ? 0.0 : g.GoalHours.Value }).ToArray() }, force);
     }
 
     async Task RemoveCloudGameAsync(Game[] games, bool force)

@@ -31,8 +31,7 @@ public partial class Fennorio{
   // Failures only raise a notice; the pending flag is cleared either way.
   try{
    // Stop sends an empty body; a game without a goal is sent with 0 hours.
-   Dictionary<string,object> response=await CloudRequest(cloudRunning?"stop":"start",starting?(object)new{games=configured.Select(g=>new{id=g.Id,name=g.Name,hours=g.GoalHours==null?0.0:(double)g.GoalHours.Value}).ToArray()}:(object)new{});
-   cloudSnapshot=response;
+   cloudSnapshot=await CloudRequest(cloudRunning?"stop":"start",starting?(object)new{games=configured.Select(g=>new{id=g.Id,name=g.Name,hours=g.GoalHours==null?0.0:g.GoalHours.Value}).ToArray()}:(object)new{});
    // The notice reads cloudRunning after the snapshot is applied, so it reports the new state.
    if(!closing){cloudFresh=true;ApplyCloudSnapshot(true);Notice(cloudRunning?"Farma działa na VPS także po wyłączeniu komputera.":"Farma na VPS zatrzymana.",true);}
   }catch(Exception error){Notice(error.Message,true);}finally{cloudRequestPending=false;if(!closing)Update();}

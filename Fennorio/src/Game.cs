@@ -49,7 +49,7 @@ public class Game : INotifyPropertyChanged
             return 0;
         // Ticks per hour, rounded up so a fractional tick still counts; "1,5" gives 54000000000
         // ticks. The upper bound keeps this product within a long.
-        return (long)decimal.Ceiling(hours * 36000000000m);
+        return (long)decimal.Ceiling(hours * TimeSpan.TicksPerHour);
     }
 
     public void RestoreGoal(string value, long elapsedTicks = 0)

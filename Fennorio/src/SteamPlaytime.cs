@@ -11,7 +11,7 @@ public static class SteamPlaytime {
   /// so 150 becomes "2,5 godz.".
   /// </summary>
   public static string Format(long? minutes){
-    return minutes==null?"—":(((double)minutes.Value/60.0).ToString("N1",CultureInfo.GetCultureInfo("pl-PL"))+" godz.");
+    return minutes==null?"—":((minutes.Value/60.0).ToString("N1",CultureInfo.GetCultureInfo("pl-PL"))+" godz.");
   }
   public static Dictionary<uint,long> ReadActive(){
     string steam=null; uint user=0;
